@@ -1003,7 +1003,7 @@ namespace Lornevia.Security
                                 string LicL = ii.ToString("D2") + strTime;
                                 LicL = wbtLicense.Encrypt(LicL);
                                 LicL = LicL.ToUpper();
-                                storeLicense2Config.SetValue("CodeL", LicL);
+                                obj.SetValue("CodeL", LicL);
                             }
                         }
 
