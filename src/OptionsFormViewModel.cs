@@ -89,6 +89,9 @@ namespace Lornevia.Security
             {
                 demoInstallationVisibility = System.Windows.Visibility.Hidden;
             }
+            // The form's bindings read these before the services were acquired.
+            base.Notify("DemoInstallationVisibility");
+            base.Notify("OsPcHwid");
         }
 
         /// <summary>
