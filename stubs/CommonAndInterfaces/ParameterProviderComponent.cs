@@ -29,12 +29,10 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.Provider
         private int maxValue = int.MaxValue;
 
         public string Name { get; private set; }
-        public string Description { get; private set; }
 
         public IntParameter Initialize(string name, string description, int value)
         {
             Name = name;
-            Description = description;
             this.value = value;
             return this;
         }
