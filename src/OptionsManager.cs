@@ -83,14 +83,14 @@ namespace Lornevia.Security
         {
             try
             {
-                if ((int)debug >= 1) MsgLog.LogDebugMessage("OnLoadConfiguration - start");
+                if (debug >= 1) MsgLog.LogDebugMessage("OnLoadConfiguration - start");
 
                 productName = ConfigStg.GetValue("ProductName", productName);
                 productGroupId = ConfigStg.GetValue("ProductGroupId", productGroupId);
                 marketSegment = ConfigStg.GetValue("MarketSegment", marketSegment);
                 allowTimeLimitedOptions = ConfigStg.GetValue("ATLO", allowTimeLimitedOptions);
 
-                if ((int)debug >= 1) MsgLog.LogDebugMessage("OnLoadconfiguration - completed");
+                if (debug >= 1) MsgLog.LogDebugMessage("OnLoadconfiguration - completed");
 
                 systemCode = ConfigStg.GetValue("SystemCode", "");
                 silent = ConfigStg.GetValue("Silent", silent);
@@ -119,7 +119,7 @@ namespace Lornevia.Security
                 if (Integrator != null)
                     MsgLog.Initialize(Integrator);
 
-                if ((int)debug >= 1) MsgLog.LogDebugMessage("OnAcquireServices");
+                if (debug >= 1) MsgLog.LogDebugMessage("OnAcquireServices");
 
                 IInstallationInfo2 iInfo = Integrator as IInstallationInfo2;
                 if (iInfo != null)
@@ -186,7 +186,7 @@ namespace Lornevia.Security
 
         protected override bool OnStart()
         {
-            if ((int)debug >= 1) MsgLog.LogDebugMessage("OnStart");
+            if (debug >= 1) MsgLog.LogDebugMessage("OnStart");
 
             if (!silent) MsgLog.LogInfoMessageByID("AWC1", "System running in demo mode", "");
 
@@ -195,7 +195,7 @@ namespace Lornevia.Security
 
         protected override bool OnStop()
         {
-            if ((int)debug >= 1) MsgLog.LogDebugMessage("OnStop");
+            if (debug >= 1) MsgLog.LogDebugMessage("OnStop");
 
             // Test to discover non standard termination of the program, to recognise wrong/fake use of "writeable time limited" options
             systemStopTime = DateTime.UtcNow;
@@ -227,7 +227,7 @@ namespace Lornevia.Security
 
             StoreInfo2Configuration();
 
-            if ((int)debug >= 1) MsgLog.LogDebugMessage("OnReleaseservices");
+            if (debug >= 1) MsgLog.LogDebugMessage("OnReleaseservices");
 
             return base.OnReleaseServices();
         }
@@ -655,7 +655,7 @@ namespace Lornevia.Security
                 {
                     if (provider != null) provider.VerifyOptionState(); // If crash - see below: Where was this sent
 
-                    if ((int)debug >= 1)
+                    if (debug >= 1)
                     {
                         IObjectInfo objInfo = provider as IObjectInfo;
                         if (objInfo != null) destination = objInfo.Name;
@@ -665,7 +665,7 @@ namespace Lornevia.Security
                 catch (Exception e)  // Detect & report any crash to or by provider
                 {
                     MsgLog.LogMaintenanceMessage("Exception in SendVerifyOptionStateToProviders " + e.Message);
-                    if ((int)debug >= 1) MsgLog.LogDebugMessage("Exception in SendVerifyOptionStateToProviders: " + provider.ToString() + " to " + destination);
+                    if (debug >= 1) MsgLog.LogDebugMessage("Exception in SendVerifyOptionStateToProviders: " + provider.ToString() + " to " + destination);
                 }
             }
 
@@ -681,7 +681,7 @@ namespace Lornevia.Security
             }
             catch (Exception exception)
             {
-                MsgLog.LogDebugMessage("Unexpected exception for " + methodName + exception.Message.ToString());   
+                MsgLog.LogDebugMessage("Unexpected exception for " + methodName + exception.Message);   
             }
             return result;
         }
@@ -995,8 +995,7 @@ namespace Lornevia.Security
                         bool hit = false;
                         foreach (IHierarchicalParameterStg2 obj in storeLicense2Config.GetSubStoragesByName("License"))
                         {
-                            IHierarchicalParameterStg xStorage = (IHierarchicalParameterStg)obj;
-                            string code = xStorage.GetValue("Code", "");
+                            string code = obj.GetValue("Code", "");
                             if (code == s.LicenseString)
                             {
                                 hit = true;
