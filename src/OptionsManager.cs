@@ -755,7 +755,7 @@ namespace Lornevia.Security
             // Add Windows license value
             MacConcat = MacConcat + GetWinLic();
 
-            /* Pack properties_anchor by folding */
+            /* Pack the sum by folding */
             string macFragm = System.Convert.ToString(MacConcat, 16); // Gives a hex value
 
             /* Sum of MACs and WinLic => reorder the last 5 hex digits */
@@ -786,7 +786,7 @@ namespace Lornevia.Security
 
             MacConcat = MacConcat + GetVolumeInformation();
 
-            /* Pack properties_anchor by folding */
+            /* Pack the sum by folding */
             macFragm = System.Convert.ToString(MacConcat, 16);
 
             hwMac16ChrKey = macFragm;
