@@ -128,14 +128,11 @@ namespace Lornevia.Security
         {
             // Rebuilt from scratch on every call, so entries never accumulate.
             this.optionsList.Clear();
-            // This empty dictionary is replaced by the manager's dictionary on the next line.
-            Dictionary<string, OptionState> softwareOptions = new Dictionary<string, OptionState>();
             OptionsManager optionsManager = this.optionManager as OptionsManager;
-            softwareOptions = optionsManager.SoftwareOptions;
-            Option option;
+            Dictionary<string, OptionState> softwareOptions = optionsManager.SoftwareOptions;
             foreach (KeyValuePair<string, OptionState> kvp in softwareOptions)
             {
-                 option = new Option();
+                 Option option = new Option();
                  option.Name = kvp.Key;
                  // Without a language manager, or for an empty name, DisplayName stays null.
                  if (this.languageManager != null && option.Name.Length > 0)
@@ -148,11 +145,10 @@ namespace Lornevia.Security
             } 
             // Frontend options follow software options in the same list, so the view shows
             // software first.
-            softwareOptions = optionsManager.FrontendOptions;
-            Option optionFrontend;
-            foreach (KeyValuePair<string, OptionState> kvp in softwareOptions)
+            Dictionary<string, OptionState> frontendOptions = optionsManager.FrontendOptions;
+            foreach (KeyValuePair<string, OptionState> kvp in frontendOptions)
             {
-                optionFrontend = new Option();
+                Option optionFrontend = new Option();
                 optionFrontend.Name = kvp.Key;
                 if (this.languageManager != null && optionFrontend.Name.Length > 0)
                 {
