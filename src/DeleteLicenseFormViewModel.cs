@@ -15,11 +15,10 @@ namespace Lornevia.Security
     {
         private IServiceProvider Integrator = null;
 
-        /// <summary>
-        /// Only the list below is ever cleared; the public field of the same name is never assigned
-        /// here.
-        /// </summary>
         private ILanguageManager languageManager;
+        /// <summary>
+        /// Never assigned here; only the private list of the same name below is ever cleared.
+        /// </summary>
         public ObservableCollection<LicenseInfo> OptionStringsInstalled;
         private ObservableCollection<LicenseInfo> optionStringsInstalled = new
                          ObservableCollection<LicenseInfo>();
